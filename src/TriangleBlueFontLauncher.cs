@@ -262,7 +262,7 @@ internal static class TriangleBlueFontLauncher
             psi.WorkingDirectory = dir;
             psi.UseShellExecute = false;
             if (args.Length > 0)
-                psi.Arguments = string.Join(" ", args);
+                psi.Arguments = "\"" + string.Join("\" \"", args) + "\"";
 
             using (Process p = Process.Start(psi))
             {
