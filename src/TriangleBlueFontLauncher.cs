@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Drawing.Text;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 internal static class TriangleBlueFontLauncher
@@ -68,9 +70,9 @@ internal static class TriangleBlueFontLauncher
             else if (key == "fontscale")
             {
                 double d;
-                // TryParse uses the current culture, so the decimal separator depends on the
-                // system locale. Unparseable values keep the default.
-                if (double.TryParse(value, out d)) cfg.FontScale = d;
+                // The invariant culture reads a '.' decimal separator whatever the system locale.
+                // Unparseable values keep the default.
+                if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) cfg.FontScale = d;
             }
             else if (key == "logfile") cfg.LogFile = value;
         }
@@ -262,7 +264,7 @@ internal static class TriangleBlueFontLauncher
             psi.WorkingDirectory = dir;
             psi.UseShellExecute = false;
             if (args.Length > 0)
-                psi.Arguments = "\"" + string.Join("\" \"", args) + "\"";
+                psi.Arguments = "\"" + string.Join("\" \"", Array.ConvertAll(args, delegate(string a) { return Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1"); })) + "\"";
 
             using (Process p = Process.Start(psi))
             {

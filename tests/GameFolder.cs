@@ -22,6 +22,7 @@ internal sealed class GameFolder : IDisposable
     public int Run(params string[] args)
     {
         var psi = new ProcessStartInfo("sh") { WorkingDirectory = Dir, RedirectStandardOutput = true };
+        psi.Environment["LANG"] = "de_DE.UTF-8"; // a decimal-comma locale, which must not change how the ini reads
         foreach (string arg in new[] { "-c", "exec mono TriangleBlueFontLauncher.exe \"$@\" 2>&1", "sh" }.Concat(args))
             psi.ArgumentList.Add(arg);
         using Process p = Process.Start(psi)!;
