@@ -45,8 +45,7 @@ internal static class TriangleBlueFontLauncher
         string[] lines = File.ReadAllLines(iniPath, Encoding.UTF8);
         for (int i = 0; i < lines.Length; i++)
         {
-            string raw = lines[i];
-            string trimmed = raw.Trim();
+            string trimmed = lines[i].Trim();
             // Section headers and comment lines are ignored, so keys are matched regardless of
             // section.
             if (trimmed.Length == 0 || trimmed.StartsWith("#") || trimmed.StartsWith(";") || trimmed.StartsWith("["))
@@ -170,7 +169,7 @@ internal static class TriangleBlueFontLauncher
         // Without FontScale, the scale is FontSize relative to the first base size of 55. For
         // example, the default FontSize 64 gives 64/55 ≈ 1.164, so the sizes become 64, 58, 58 and
         // 51.
-        double scale = cfg.FontScale > 0 ? cfg.FontScale : (cfg.FontSize > 0 ? ((double)cfg.FontSize / (double)baseSizes[0]) : 1.0);
+        double scale = cfg.FontScale > 0 ? cfg.FontScale : (cfg.FontSize > 0 ? ((double)cfg.FontSize / baseSizes[0]) : 1.0);
 
         for (int i = 0; i < offsets.Length; i++)
         {
